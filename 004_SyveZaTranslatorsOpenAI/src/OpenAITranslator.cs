@@ -85,7 +85,7 @@ public sealed class OpenAITranslator : ITranslator
                 input = prompt
             });
 
-        using var httpRequest = new HttpRequestMessage(HttpMethod.Post, ApiUrl);
+        using var httpRequest = new HttpRequestMessage(HttpMethod.Post, GetApiUrl());
 
         httpRequest.Headers.Authorization =
         new AuthenticationHeaderValue("Bearer", apiKey);
@@ -206,6 +206,24 @@ public sealed class OpenAITranslator : ITranslator
             Environment.GetEnvironmentVariable("OPENAI_MODEL")
             ??
             "gpt-4o-mini";
+    }
+
+    private static string GetApiUrl()
+    {
+        // Uses the same lookup order as the model name. OPENAI_BASE_URL points the request at
+        // another server, such as a local stand-in; without it the request goes to ApiUrl.
+        var baseUrl =
+            Environment.GetEnvironmentVariable(
+                "OPENAI_BASE_URL",
+                EnvironmentVariableTarget.User)
+            ??
+            Environment.GetEnvironmentVariable(
+                "OPENAI_BASE_URL",
+                EnvironmentVariableTarget.Process)
+            ??
+            Environment.GetEnvironmentVariable("OPENAI_BASE_URL");
+
+        return string.IsNullOrWhiteSpace(baseUrl) ? ApiUrl : $"{baseUrl}/responses";
     }
 
     private static string BuildTranslationPrompt(
