@@ -280,8 +280,10 @@ public sealed class OpenAITranslator : ITranslator
         // Counts characters in the CJK Unified Ideographs block U+4E00–U+9FFF. Two or more means
         // the text is treated as already Chinese and no request is sent. For example, "ok好的" has 2
         // and comes back unchanged, while "好" has 1 and is still translated. Mixed-language text
-        // that reaches the threshold is also returned as is.
-        return text.Count(c => c is >= '\u4E00' and <= '\u9FFF') >= 2;
+        // that reaches the threshold is also returned as is, unless it holds Japanese kana
+        // (U+3040–U+30FF), as Japanese kanji share the block.
+        return text.Count(c => c is >= '\u4E00' and <= '\u9FFF') >= 2
+            && !text.Any(c => c is >= '\u3040' and <= '\u30FF');
     }
 
     private static string CleanTranslatedText(string text)

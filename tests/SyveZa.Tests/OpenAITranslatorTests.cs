@@ -72,6 +72,17 @@ public sealed class OpenAITranslatorTests : IDisposable
         Assert.Empty(handler.Requests);
     }
 
+    [Fact]
+    public async Task Japanese_with_kanji_is_still_sent_for_Chinese()
+    {
+        var handler = new RecordingHandler(() => Reply("""{"output_text":"今天有会议。"}"""));
+
+        var result = await new OpenAITranslator(new HttpClient(handler)).TranslateAsync(Request("今日は会議があります。", "中文"));
+
+        Assert.Equal("今天有会议。", result.Value!.TranslatedText);
+        Assert.Single(handler.Requests);
+    }
+
     [Theory]
     [InlineData(500, "{}", "OpenAI 翻译失败：HTTP 500。请检查 API Key、额度或稍后重试。")]
     [InlineData(200, "not json", "翻译服务返回了无法识别的数据，请稍后重试。")]
