@@ -1,8 +1,6 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using SyveZa.Domain.Common;
 using SyveZa.Domain.Translations;
 using SyveZa.Translators.Abstractions;
